@@ -5,6 +5,7 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
@@ -430,4 +431,393 @@ namespace PSnap
     }
 
     #endregion
+
+    /// <summary>区域截图遮罩：在冻结的全屏画面上框选区域、标注，再复制、保存或分享。</summary>
+    class CaptureWin : Form
+    {
+        static readonly string[] Tools = { "rect", "ellipse", "arrow", "line", "pen", "marker", "blur", "step", "text" };
+        static readonly string[] Labels = { "Rect", "Ellipse", "Arrow", "Line", "Pen", "Marker", "Mosaic", "Step", "Text",
+            "Undo", "Save", "Share", "Copy", "Close" };
+        static readonly Color[] Palette = { Color.Red, Color.Orange, Color.Yellow, Color.LimeGreen,
+            Color.DeepSkyBlue, Color.Blue, Color.Magenta, Color.White };
+        // Per size level 0..2: stroke width, mosaic block, step radius and text height in pixels.
+        static readonly float[] Widths = { 2f, 4f, 7f }, Radii = { 10f, 14f, 19f }, TextPx = { 16f, 22f, 30f };
+        static readonly int[] Blocks = { 6, 10, 16 };
+        // Toolbar buttons in order: the tools, the colours, the sizes, then the actions.
+        const int ColorAt = 9, SizeAt = 17, ActionAt = 20;
+
+        readonly Host host;
+        readonly Settings cfg;
+        readonly Bitmap shot;
+        readonly Rectangle screen;
+        readonly List<Rectangle> windows = new List<Rectangle>();
+        readonly List<Shape> shapes = new List<Shape>();
+        readonly Rectangle[] buttons = new Rectangle[ActionAt + 5];
+        readonly Action[] actions;
+        readonly Timer caret = new Timer { Interval = 500 };
+        Rectangle sel, hover, bar;
+        Point down, mouse;
+        bool selecting;
+        Shape drawing;
+        TextShape editing;
+
+        public CaptureWin(Host host)
+        {
+            this.host = host;
+            cfg = host.Cfg;
+            screen = SystemInformation.VirtualScreen;
+            shot = ScreenGrab.Grab(screen);
+            if (cfg.DetectWindows)
+                foreach (Rectangle r in ScreenGrab.VisibleWindows())
+                    windows.Add(new Rectangle(r.X - screen.X, r.Y - screen.Y, r.Width, r.Height));
+            mouse = new Point(Cursor.Position.X - screen.X, Cursor.Position.Y - screen.Y);
+            actions = new Action[] { Undo, Save, Share, Copy, Close };
+            FormBorderStyle = FormBorderStyle.None;
+            StartPosition = FormStartPosition.Manual;
+            Bounds = screen;
+            TopMost = true;
+            ShowInTaskbar = false;
+            DoubleBuffered = true;
+            Cursor = Cursors.Cross;
+            caret.Tick += (s, e) =>
+            {
+                if (editing == null) return;
+                editing.CaretOn = !editing.CaretOn;
+                Invalidate(editing.Bounds);
+            };
+        }
+
+        int Tool { get { return Math.Max(0, Array.IndexOf(Tools, cfg.LastTool)); } }
+
+        /// <summary>结果图：从冻结画面裁出选区，再把所有标注画在上面。</summary>
+        public Bitmap Render()
+        {
+            // 24 bpp, since GDI text drawn into a 32 bpp bitmap leaves its pixels transparent.
+            Bitmap bmp = new Bitmap(sel.Width, sel.Height, PixelFormat.Format24bppRgb);
+            using (Graphics g = Graphics.FromImage(bmp))
+            {
+                g.DrawImage(shot, new Rectangle(0, 0, sel.Width, sel.Height), sel, GraphicsUnit.Pixel);
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                g.TranslateTransform(-sel.X, -sel.Y);
+                foreach (Shape s in shapes) s.Draw(g, shot);
+            }
+            return bmp;
+        }
+
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            // After a hotkey another program has the focus; the overlay takes it for its keys.
+            Native.SetForegroundWindow(Handle);
+        }
+
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Right)
+            {
+                Close();
+                return;
+            }
+            if (e.Button != MouseButtons.Left) return;
+            int b = sel.IsEmpty ? -1 : Array.FindIndex(buttons, r => r.Contains(e.Location));
+            if (b >= 0) Press(b);
+            else if (editing != null) EndEdit();
+            else if (sel.IsEmpty)
+            {
+                selecting = true;
+                down = e.Location;
+            }
+            else if (sel.Contains(e.Location))
+            {
+                Shape s = NewShape(e.Location);
+                shapes.Add(s);
+                editing = s as TextShape;
+                if (editing != null) caret.Start();
+                // A step is placed by the click alone; the other shapes follow the drag.
+                else if (!(s is StepShape)) drawing = s;
+                Invalidate(s.Bounds);
+            }
+        }
+
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            mouse = e.Location;
+            if (drawing != null)
+            {
+                Rectangle before = drawing.Bounds;
+                drawing.Update(mouse, (ModifierKeys & Keys.Shift) != 0);
+                Invalidate(Rectangle.Union(before, drawing.Bounds));
+                return;
+            }
+            // A move of under 3 pixels is still a click, which takes the highlighted window.
+            if (selecting && (Math.Abs(mouse.X - down.X) > 2 || Math.Abs(mouse.Y - down.Y) > 2))
+                sel = Shape.Norm(down, mouse);
+            if (sel.IsEmpty) hover = windows.Find(r => r.Contains(mouse));
+            if (selecting || sel.IsEmpty) Invalidate();
+        }
+
+        protected override void OnMouseUp(MouseEventArgs e)
+        {
+            if (selecting)
+            {
+                selecting = false;
+                if (sel.IsEmpty) sel = Rectangle.Intersect(hover, ClientRectangle);
+                PlaceBar();
+                Invalidate();
+            }
+            else if (drawing != null)
+            {
+                drawing.Update(e.Location, (ModifierKeys & Keys.Shift) != 0);
+                if (drawing.IsEmpty) shapes.Remove(drawing);
+                Invalidate(drawing.Bounds);
+                drawing = null;
+            }
+        }
+
+        protected override void OnKeyDown(KeyEventArgs e)
+        {
+            if (editing != null)
+            {
+                if (e.KeyCode == Keys.Escape) EndEdit();
+            }
+            else if (e.KeyCode == Keys.Escape) Close();
+            else if (sel.IsEmpty) return;
+            else if (e.KeyCode == Keys.Enter || e.KeyData == (Keys.Control | Keys.C)) Copy();
+            else if (e.KeyData == (Keys.Control | Keys.S)) Save();
+            else if (e.KeyData == (Keys.Control | Keys.Z)) Undo();
+        }
+
+        protected override void OnKeyPress(KeyPressEventArgs e)
+        {
+            if (editing == null) return;
+            Rectangle before = editing.Bounds;
+            string t = editing.Text;
+            if (e.KeyChar == '\b') editing.Text = t.Length > 0 ? t.Substring(0, t.Length - 1) : t;
+            else if (e.KeyChar == '\r') editing.Text = t + "\n";
+            else if (!char.IsControl(e.KeyChar)) editing.Text = t + e.KeyChar;
+            Invalidate(Rectangle.Union(before, editing.Bounds));
+        }
+
+        Shape NewShape(Point p)
+        {
+            int z = cfg.SizeLevel;
+            Shape s;
+            switch (Tools[Tool])
+            {
+                case "ellipse": s = new BoxShape(p, true); break;
+                case "arrow": s = new LineShape(p, true); break;
+                case "line": s = new LineShape(p, false); break;
+                case "pen": s = new PenShape(p, false); break;
+                case "marker": s = new PenShape(p, true); break;
+                case "blur": s = new BlurShape(p, Blocks[z]); break;
+                case "step": s = new StepShape { C = p, N = shapes.FindAll(x => x is StepShape).Count + 1, R = Radii[z] }; break;
+                case "text": s = new TextShape { P = p, Px = TextPx[z], Editing = true }; break;
+                default: s = new BoxShape(p, false); break;
+            }
+            s.Color = Palette[cfg.ColorIndex];
+            s.Width = Widths[z];
+            return s;
+        }
+
+        void EndEdit()
+        {
+            if (editing == null) return;
+            caret.Stop();
+            editing.Editing = false;
+            Invalidate(editing.Bounds);
+            if (editing.IsEmpty) shapes.Remove(editing);
+            editing = null;
+        }
+
+        void Press(int b)
+        {
+            EndEdit();
+            if (b >= ActionAt)
+            {
+                actions[b - ActionAt]();
+                return;
+            }
+            if (b >= SizeAt) cfg.SizeLevel = b - SizeAt;
+            else if (b >= ColorAt) cfg.ColorIndex = b - ColorAt;
+            else cfg.LastTool = Tools[b];
+            cfg.Save();
+            Invalidate(bar);
+        }
+
+        void Undo()
+        {
+            EndEdit();
+            if (shapes.Count == 0) return;
+            Invalidate(shapes[shapes.Count - 1].Bounds);
+            shapes.RemoveAt(shapes.Count - 1);
+        }
+
+        void Copy()
+        {
+            host.Output(Render());
+            Close();
+        }
+
+        void Save()
+        {
+            using (Bitmap bmp = Render())
+            {
+                if (cfg.QuickSave) ScreenGrab.SaveToFolder(bmp, cfg);
+                else using (SaveFileDialog dlg = new SaveFileDialog())
+                {
+                    string path = cfg.NewFilePath();
+                    dlg.InitialDirectory = Path.GetDirectoryName(path);
+                    dlg.FileName = Path.GetFileName(path);
+                    dlg.Filter = "PNG|*.png|JPEG|*.jpg;*.jpeg|BMP|*.bmp";
+                    dlg.FilterIndex = cfg.Format == "jpg" ? 2 : 1;
+                    if (dlg.ShowDialog(this) != DialogResult.OK) return;
+                    ScreenGrab.SaveImage(bmp, dlg.FileName);
+                }
+            }
+            Close();
+        }
+
+        void Share()
+        {
+            string link;
+            try
+            {
+                using (Bitmap bmp = Render()) link = Upload(bmp, cfg.ShareUrl, cfg.ShareKey);
+            }
+            catch (Exception ex)
+            {
+                // The overlay stays open, so the shot can still be copied or saved.
+                MessageBox.Show(this, "Share failed: " + ex.Message, "PSnap", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            Clipboard.SetText(link);
+            host.Balloon(link);
+            Close();
+        }
+
+        /// <summary>以 multipart/form-data 上传 JPEG（字段 key 与 file），返回服务器回复的链接。</summary>
+        public static string Upload(Bitmap bmp, string url, string key)
+        {
+            string boundary = "PSnap" + DateTime.Now.Ticks.ToString("x");
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
+            req.Method = "POST";
+            req.ContentType = "multipart/form-data; boundary=" + boundary;
+            using (Stream s = req.GetRequestStream())
+            {
+                WriteText(s, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"key\"\r\n\r\n" + key
+                    + "\r\n--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"shot.jpg\""
+                    + "\r\nContent-Type: image/jpeg\r\n\r\n");
+                ScreenGrab.SaveJpeg(bmp, s);
+                WriteText(s, "\r\n--" + boundary + "--\r\n");
+            }
+            try
+            {
+                using (WebResponse resp = req.GetResponse())
+                using (StreamReader r = new StreamReader(resp.GetResponseStream()))
+                    return r.ReadToEnd().Trim();
+            }
+            catch (WebException ex) when (ex.Response != null)
+            {
+                // An error reply's body says why, such as a refused key.
+                using (HttpWebResponse resp = (HttpWebResponse)ex.Response)
+                using (StreamReader r = new StreamReader(resp.GetResponseStream()))
+                    throw new WebException((int)resp.StatusCode + " " + resp.StatusDescription + ": " + r.ReadToEnd().Trim());
+            }
+        }
+
+        static void WriteText(Stream s, string text)
+        {
+            byte[] b = Encoding.UTF8.GetBytes(text);
+            s.Write(b, 0, b.Length);
+        }
+
+        void PlaceBar()
+        {
+            int x = 0;
+            for (int i = 0; i < buttons.Length; i++)
+            {
+                int w = i >= ColorAt && i < ActionAt ? 22 : 48;
+                buttons[i] = new Rectangle(x, 0, w, 24);
+                x += w;
+            }
+            // Below the selection, right-aligned; above it when there is no room, else inside it.
+            Point at = new Point(Math.Max(0, Math.Min(sel.Right - x, ClientSize.Width - x)), sel.Bottom + 6);
+            if (at.Y + 24 > ClientSize.Height) at.Y = sel.Top - 30;
+            if (at.Y < 0) at.Y = sel.Bottom - 30;
+            for (int i = 0; i < buttons.Length; i++) buttons[i].Offset(at);
+            bar = new Rectangle(at, new Size(x, 24));
+        }
+
+        protected override void OnPaintBackground(PaintEventArgs e) { }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            Graphics g = e.Graphics;
+            g.DrawImage(shot, 0, 0, shot.Width, shot.Height);
+            Rectangle lit = sel.IsEmpty ? hover : sel;
+            using (Region dim = new Region(ClientRectangle))
+            using (SolidBrush b = new SolidBrush(Color.FromArgb(120, 0, 0, 0)))
+            {
+                dim.Exclude(lit);
+                g.FillRegion(b, dim);
+            }
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            g.SetClip(sel);
+            foreach (Shape s in shapes) s.Draw(g, shot);
+            g.ResetClip();
+            g.SmoothingMode = SmoothingMode.None;
+            if (!lit.IsEmpty)
+                using (Pen p = new Pen(Color.DeepSkyBlue, 2f)) g.DrawRectangle(p, lit);
+            if (!sel.IsEmpty && !selecting) DrawBar(g);
+            if (cfg.Magnifier && (sel.IsEmpty || selecting)) DrawMagnifier(g);
+        }
+
+        void DrawBar(Graphics g)
+        {
+            g.FillRectangle(Brushes.WhiteSmoke, bar);
+            for (int i = 0; i < buttons.Length; i++)
+            {
+                Rectangle r = buttons[i];
+                if (i == Tool || i == ColorAt + cfg.ColorIndex || i == SizeAt + cfg.SizeLevel)
+                    g.FillRectangle(Brushes.LightSkyBlue, r);
+                if (i >= SizeAt && i < ActionAt)
+                {
+                    int d = 4 + (i - SizeAt) * 4;
+                    g.FillEllipse(Brushes.Black, r.X + (r.Width - d) / 2, r.Y + (r.Height - d) / 2, d, d);
+                }
+                else if (i >= ColorAt && i < SizeAt)
+                    using (SolidBrush b = new SolidBrush(Palette[i - ColorAt]))
+                        g.FillRectangle(b, r.X + 4, r.Y + 5, r.Width - 8, r.Height - 10);
+                else
+                    TextRenderer.DrawText(g, Labels[i < ColorAt ? i : i - ActionAt + ColorAt], Font, r, Color.Black);
+            }
+        }
+
+        void DrawMagnifier(Graphics g)
+        {
+            // 15 pixels around the pointer, eight times larger, with the position and colour below.
+            const int n = 15, zoom = 8;
+            Rectangle box = new Rectangle(mouse.X + 20, mouse.Y + 20, n * zoom, n * zoom + 36);
+            if (box.Right > ClientSize.Width) box.X = mouse.X - 20 - box.Width;
+            if (box.Bottom > ClientSize.Height) box.Y = mouse.Y - 20 - box.Height;
+            g.FillRectangle(Brushes.Black, box);
+            g.InterpolationMode = InterpolationMode.NearestNeighbor;
+            g.PixelOffsetMode = PixelOffsetMode.Half;
+            g.DrawImage(shot, new Rectangle(box.X, box.Y, n * zoom, n * zoom),
+                new Rectangle(mouse.X - n / 2, mouse.Y - n / 2, n, n), GraphicsUnit.Pixel);
+            g.PixelOffsetMode = PixelOffsetMode.Default;
+            g.DrawRectangle(Pens.Red, box.X + n / 2 * zoom, box.Y + n / 2 * zoom, zoom, zoom);
+            Color c = shot.GetPixel(Math.Min(mouse.X, shot.Width - 1), Math.Min(mouse.Y, shot.Height - 1));
+            TextRenderer.DrawText(g, (mouse.X + screen.X) + ", " + (mouse.Y + screen.Y) + "\n#" + (c.ToArgb() & 0xFFFFFF).ToString("X6"),
+                Font, new Point(box.X + 4, box.Y + n * zoom + 3), Color.White);
+            g.DrawRectangle(Pens.White, box);
+        }
+
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            caret.Dispose();
+            shot.Dispose();
+            base.OnFormClosed(e);
+        }
+    }
 }
