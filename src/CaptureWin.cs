@@ -451,7 +451,7 @@ namespace PSnap
         readonly Bitmap shot;
         readonly Rectangle screen;
         readonly List<Rectangle> windows = new List<Rectangle>();
-        readonly List<Shape> shapes = new List<Shape>();
+        internal readonly List<Shape> Shapes = new List<Shape>();
         readonly Rectangle[] buttons = new Rectangle[ActionAt + 5];
         readonly Action[] actions;
         readonly Timer caret = new Timer { Interval = 500 };
@@ -499,7 +499,7 @@ namespace PSnap
                 g.DrawImage(shot, new Rectangle(0, 0, sel.Width, sel.Height), sel, GraphicsUnit.Pixel);
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.TranslateTransform(-sel.X, -sel.Y);
-                foreach (Shape s in shapes) s.Draw(g, shot);
+                foreach (Shape s in Shapes) s.Draw(g, shot);
             }
             return bmp;
         }
@@ -530,7 +530,7 @@ namespace PSnap
             else if (sel.Contains(e.Location))
             {
                 Shape s = NewShape(e.Location);
-                shapes.Add(s);
+                Shapes.Add(s);
                 editing = s as TextShape;
                 if (editing != null) caret.Start();
                 // A step is placed by the click alone; the other shapes follow the drag.
@@ -568,7 +568,7 @@ namespace PSnap
             else if (drawing != null)
             {
                 drawing.Update(e.Location, (ModifierKeys & Keys.Shift) != 0);
-                if (drawing.IsEmpty) shapes.Remove(drawing);
+                if (drawing.IsEmpty) Shapes.Remove(drawing);
                 Invalidate(drawing.Bounds);
                 drawing = null;
             }
@@ -610,7 +610,7 @@ namespace PSnap
                 case "pen": s = new PenShape(p, false); break;
                 case "marker": s = new PenShape(p, true); break;
                 case "blur": s = new BlurShape(p, Blocks[z]); break;
-                case "step": s = new StepShape { C = p, N = shapes.FindAll(x => x is StepShape).Count + 1, R = Radii[z] }; break;
+                case "step": s = new StepShape { C = p, N = Shapes.FindAll(x => x is StepShape).Count + 1, R = Radii[z] }; break;
                 case "text": s = new TextShape { P = p, Px = TextPx[z], Editing = true }; break;
                 default: s = new BoxShape(p, false); break;
             }
@@ -625,7 +625,7 @@ namespace PSnap
             caret.Stop();
             editing.Editing = false;
             Invalidate(editing.Bounds);
-            if (editing.IsEmpty) shapes.Remove(editing);
+            if (editing.IsEmpty) Shapes.Remove(editing);
             editing = null;
         }
 
@@ -647,9 +647,9 @@ namespace PSnap
         void Undo()
         {
             EndEdit();
-            if (shapes.Count == 0) return;
-            Invalidate(shapes[shapes.Count - 1].Bounds);
-            shapes.RemoveAt(shapes.Count - 1);
+            if (Shapes.Count == 0) return;
+            Invalidate(Shapes[Shapes.Count - 1].Bounds);
+            Shapes.RemoveAt(Shapes.Count - 1);
         }
 
         void Copy()
@@ -763,7 +763,7 @@ namespace PSnap
             }
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.SetClip(sel);
-            foreach (Shape s in shapes) s.Draw(g, shot);
+            foreach (Shape s in Shapes) s.Draw(g, shot);
             g.ResetClip();
             g.SmoothingMode = SmoothingMode.None;
             if (!lit.IsEmpty)

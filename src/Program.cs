@@ -43,6 +43,7 @@ namespace PSnap
         readonly Native.LowLevelProc hookProc;
         IntPtr hook;
         CaptureWin capture;
+        SettingsWin settings;
 
         public Host(Settings cfg, bool quiet)
         {
@@ -60,6 +61,7 @@ namespace PSnap
                 menu.Items.Add(jobItems[i]);
             }
             menu.Items.Add(new ToolStripSeparator());
+            menu.Items.Add("Settings...", null, (s, e) => OpenSettings());
             menu.Items.Add("Exit", null, (s, e) => Application.Exit());
             tray = new NotifyIcon { Icon = SystemIcons.Application, Text = "PSnap", ContextMenuStrip = menu, Visible = true };
             CreateHandle();
@@ -133,6 +135,21 @@ namespace PSnap
             }
             capture = new CaptureWin(this);
             capture.Show();
+        }
+
+        public void OpenSettings()
+        {
+            if (settings != null && !settings.IsDisposed)
+            {
+                settings.Activate();
+                return;
+            }
+            // The hotkeys are let go while the dialog is open, so they can be pressed into its boxes;
+            // they come back as the dialog closes, with the new keys after OK.
+            UnregisterKeys();
+            settings = new SettingsWin(Cfg);
+            settings.FormClosed += (s, e) => RegisterKeys();
+            settings.Show();
         }
 
         public void FullScreen()

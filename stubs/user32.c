@@ -1,7 +1,7 @@
 /*
  * Stand-in for Windows' user32.dll and kernel32.dll on X11, so PSnap runs under Mono on Linux.
  * It holds only the functions src/Native.cs declares, under the entry names Mono looks up.
- * Window handles are X window ids. Built as libuser32.so and libkernel32.so by stubs/run.
+ * Window handles are X window ids. Built as libuser32.so by stubs/run.
  */
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
@@ -379,5 +379,6 @@ intptr_t SetWindowsHookEx(int id, void *proc, intptr_t mod, uint32_t thread) { r
 BOOL UnhookWindowsHookEx(intptr_t h) { return 1; }
 intptr_t CallNextHookEx(intptr_t h, int code, intptr_t w, intptr_t l) { return 0; }
 
-/* kernel32 */
+/* kernel32: Mono's own config maps kernel32.dll to the runtime itself, where this symbol is found
+ * because Mono loads this library globally at the first user32 call, which comes first. */
 intptr_t GetModuleHandle(const uint16_t *name) { return 1; }
