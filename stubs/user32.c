@@ -315,6 +315,12 @@ BOOL RegisterHotKey(HWND h, int id, int mods, int vk)
     if (!hk && (hk = XOpenDisplay(NULL)) != NULL)
         pthread_create(&t, NULL, HotKeyLoop, NULL);
     HotKey k = { h, id, mods, vk, XKeysymToKeycode(hk, sym), 0 };
+    /* Keycode 0 would grab every key (AnyKey); a key this keyboard lacks is refused instead. */
+    if (!k.code)
+    {
+        pthread_mutex_unlock(&lock);
+        return 0;
+    }
     if (mods & 1) k.state |= Mod1Mask;
     if (mods & 2) k.state |= ControlMask;
     if (mods & 4) k.state |= ShiftMask;
