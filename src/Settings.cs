@@ -158,7 +158,7 @@ namespace PSnap
             Keys kc = k & Keys.KeyCode;
             string name;
             if (kc == Keys.Snapshot) name = "PrtSc";
-            else if (kc >= Keys.D0 && kc <= Keys.D9) name = ((int)(kc - Keys.D0)).ToString();
+            else if (kc >= Keys.D0 && kc <= Keys.D9) name = (kc - Keys.D0).ToString();
             else if (kc == Keys.Next) name = "PageDown";
             else if (kc == Keys.Prior) name = "PageUp";
             else name = kc.ToString();
