@@ -100,7 +100,7 @@ namespace PSnap
             if (code >= 0 && (w.ToInt32() == WM_KEYDOWN || w.ToInt32() == WM_SYSKEYDOWN))
             {
                 // The hook struct starts with the virtual key code.
-                Keys k = (Keys)Marshal.ReadInt32(l) | Held(0x11, Keys.Control) | Held(0x10, Keys.Shift) | Held(0x12, Keys.Alt);
+                Keys k = (Keys)Marshal.ReadInt32(l) | Held(Keys.ControlKey, Keys.Control) | Held(Keys.ShiftKey, Keys.Shift) | Held(Keys.Menu, Keys.Alt);
                 Keys[] keys = HotKeys;
                 for (int i = 0; i < keys.Length; i++)
                     if (hooked[i] && keys[i] == k)
@@ -113,9 +113,9 @@ namespace PSnap
             return Native.CallNextHookEx(hook, code, w, l);
         }
 
-        static Keys Held(int vk, Keys modifier)
+        static Keys Held(Keys vk, Keys modifier)
         {
-            return (Native.GetAsyncKeyState(vk) & 0x8000) != 0 ? modifier : Keys.None;
+            return (Native.GetAsyncKeyState((int)vk) & 0x8000) != 0 ? modifier : Keys.None;
         }
 
         protected override void WndProc(ref Message m)
