@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 
