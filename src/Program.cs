@@ -33,6 +33,8 @@ namespace PSnap
     {
         public static readonly uint CaptureMessage = Native.RegisterWindowMessage("PSnap.RegionCapture");
         const int WH_KEYBOARD_LL = 13, WM_KEYDOWN = 0x0100, WM_SYSKEYDOWN = 0x0104;
+        /// <summary>三项截图的名称，托盘菜单与设置对话框共用，顺序同 jobs。</summary>
+        public static readonly string[] JobNames = { "Region capture", "Full screen", "Window" };
 
         public readonly Settings Cfg;
         readonly NotifyIcon tray;
@@ -53,7 +55,7 @@ namespace PSnap
             hookProc = OnKey;
             jobs = new Action[] { RegionCapture, FullScreen, Window };
             ContextMenuStrip menu = new ContextMenuStrip();
-            jobItems = new[] { new ToolStripMenuItem("Region capture"), new ToolStripMenuItem("Full screen"), new ToolStripMenuItem("Window") };
+            jobItems = Array.ConvertAll(JobNames, name => new ToolStripMenuItem(name));
             for (int i = 0; i < jobs.Length; i++)
             {
                 Action job = jobs[i];

@@ -36,7 +36,6 @@ namespace PSnap
             format.Items.AddRange(new object[] { "png", "jpg" });
             format.SelectedItem = cfg.Format;
             Row("Format", format, 80);
-            string[] names = { "Region capture", "Full screen", "Window" };
             Keys[] values = { cfg.RegionKey, cfg.FullKey, cfg.WindowKey };
             for (int i = 0; i < keys.Length; i++)
             {
@@ -46,7 +45,7 @@ namespace PSnap
                 keys[i].KeyDown += TakeKey;
                 // Windows sends PrtSc only as a key up.
                 keys[i].KeyUp += (s, e) => { if (e.KeyCode == Keys.Snapshot) TakeKey(s, e); };
-                Row(names[i], keys[i], 200);
+                Row(Host.JobNames[i], keys[i], 200);
             }
             magnifier.Checked = cfg.Magnifier;
             detect.Checked = cfg.DetectWindows;
