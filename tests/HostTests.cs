@@ -57,10 +57,10 @@ namespace PSnap.Tests
             {
                 host.OpenSettings();
                 SettingsWin dlg = Env.Open<SettingsWin>();
-                TextBox region = KeyBox(dlg, "PrtSc");
+                TextBox region = Find<TextBox>(dlg, "PrtSc");
                 Env.Raise(region, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.Shift | Keys.A));
                 Assert.Equal("Ctrl + Shift + A", region.Text);
-                Button(dlg, "OK").PerformClick();
+                Find<Button>(dlg, "OK").PerformClick();
 
                 Assert.Equal(Keys.Control | Keys.Shift | Keys.A, Settings.Load().RegionKey);
                 Env.Run("xdotool", "key Print");
@@ -79,10 +79,10 @@ namespace PSnap.Tests
             using (SettingsWin dlg = new SettingsWin(cfg))
             {
                 dlg.Show();
-                TextBox full = KeyBox(dlg, "Ctrl + PrtSc");
+                TextBox full = Find<TextBox>(dlg, "Ctrl + PrtSc");
                 Env.Raise(full, "OnKeyDown", new KeyEventArgs(Keys.ControlKey | Keys.Control));
                 Assert.Equal("None", full.Text);
-                Button(dlg, "Cancel").PerformClick();
+                Find<Button>(dlg, "Cancel").PerformClick();
             }
             Assert.Equal(Keys.PrintScreen | Keys.Control, cfg.FullKey);
             Assert.Equal(before, File.ReadAllText(Path.Combine(Settings.Dir, "settings.ini")));
@@ -102,17 +102,10 @@ namespace PSnap.Tests
             Assert.Equal(new object[] { false, "png", 7, Keys.PrintScreen, false }, new object[] { back.Magnifier, back.Format, back.ColorIndex, back.RegionKey, back.AutoSave });
         }
 
-        static TextBox KeyBox(Form dlg, string text)
+        static T Find<T>(Form dlg, string text) where T : Control
         {
             foreach (Control c in dlg.Controls)
-                if (c is TextBox && c.Text == text) return (TextBox)c;
-            return null;
-        }
-
-        static Button Button(Form dlg, string text)
-        {
-            foreach (Control c in dlg.Controls)
-                if (c is Button && c.Text == text) return (Button)c;
+                if (c is T && c.Text == text) return (T)c;
             return null;
         }
     }
