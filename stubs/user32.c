@@ -30,7 +30,7 @@ static Display *D(void)
     return dpy;
 }
 
-/* UTF-16 from C# into a UTF-8 (here: Latin-1 range) C string the caller frees. */
+/* UTF-16 from C# into an ASCII C string the caller frees; other characters become '?'. */
 static char *Narrow(const uint16_t *s)
 {
     size_t n = 0;
